@@ -14,12 +14,12 @@ public interface IIdentityClient
     /// </summary>
     Task LogoutAsync(string refreshToken, CancellationToken cancellationToken);
 
-    Task ForgotPasswordAsync(string email, CancellationToken cancellationToken);
+    Task ForgotPasswordAsync(string email, CancellationToken cancellationToken = default);
 
     /// <summary>
     /// Completes a reset with the emailed code and the new password.
     /// </summary>
-    Task ResetPasswordAsync(string email, string code, string newPassword, CancellationToken cancellationToken);
+    Task ResetPasswordAsync(string email, string code, string newPassword, CancellationToken cancellationToken = default);
 
     /// <summary>
     /// Reads the signed-in account with a bearer access token.
