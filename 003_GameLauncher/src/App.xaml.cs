@@ -84,7 +84,7 @@ namespace GameLauncher
                         startup.Report("Restoring launcher…");
                         try
                         {
-                            var recoveryStarted = HelperHandoff.Start(AppContext.BaseDirectory, PatchUtils.GetCurrentExecutablePath());
+                            var recoveryStarted = HelperHandoff.Start(AppContext.BaseDirectory, PatchUtils.GetCurrentExecutablePath(), null, null, true);
                             // Once the helper has started, it takes over the repair and this copy
                             // exits.
                             if (recoveryStarted) { Shutdown(); return; }
@@ -152,9 +152,9 @@ namespace GameLauncher
 
         private static async Task ResumeBehindMainWindowAsync(MainWindow window)
         {
-            // Sign-in is prompted only after an authenticated resume, and only while the same
-            // window is still shown.
-            if (await LauncherSession.ResumeAsync() != SessionStatus.Authenticated || window == null || !window.IsVisible) return;
+            // Sign-in is prompted only when the stored session no longer holds (the resume ends
+            // signed out), and only while the same window is still shown.
+            if (await LauncherSession.ResumeAsync() != SessionStatus.SignedOut || window == null || !window.IsVisible) return;
             // While the launcher is updating, no sign-in prompt is shown.
             if (LauncherStartupGate.Current.Phase == LauncherStartupGate.StartupPhase.Updating) return;
             if (System.Windows.Application.Current?.MainWindow != window) return;

@@ -38,7 +38,7 @@ namespace GameLauncher.Views
                 if (string.IsNullOrEmpty(InputLogin_Identifier.Text))
                     InputLogin_Identifier.Focus();
                 else
-                    InputLogin_Password.PasswordBox.Focus();
+                    InputLogin_Password.FocusInput();
             };
         }
 
@@ -99,7 +99,7 @@ namespace GameLauncher.Views
             if (_busy) return;
 
             var identifier = InputLogin_Identifier.Text?.Trim() ?? "";
-            var password = InputLogin_Password.PasswordBox.Password ?? "";
+            var password = InputLogin_Password.Password ?? "";
 
             if (identifier.Length == 0 || password.Length == 0)
             {
@@ -248,8 +248,8 @@ namespace GameLauncher.Views
 
             var email = InputRecover_Email.Text?.Trim() ?? "";
             var code = InputRecover_Code.Text?.Trim() ?? "";
-            var password = InputRecover_Password.PasswordBox.Password ?? "";
-            var confirm = InputRecover_ConfirmPassword.PasswordBox.Password ?? "";
+            var password = InputRecover_Password.Password ?? "";
+            var confirm = InputRecover_ConfirmPassword.Password ?? "";
 
             if (code.Length == 0)
             {
@@ -280,15 +280,15 @@ namespace GameLauncher.Views
 
                 // Land on the sign-in screen with the email filled in and ready for the new password.
                 InputLogin_Identifier.Text = email;
-                InputLogin_Password.PasswordBox.Password = "";
+                InputLogin_Password.Password = "";
                 InputRecover_Code.Text = "";
-                InputRecover_Password.PasswordBox.Password = "";
-                InputRecover_ConfirmPassword.PasswordBox.Password = "";
+                InputRecover_Password.Password = "";
+                InputRecover_ConfirmPassword.Password = "";
                 RecoverCodePanel.Visibility = Visibility.Collapsed;
 
                 ShowLoginTab();
                 lbl_LoginStatus.Text = "Password changed — sign in with your new password.";
-                InputLogin_Password.PasswordBox.Focus();
+                InputLogin_Password.FocusInput();
             }
             catch (IdentityApiException ex)
             {

@@ -16,11 +16,12 @@ using GameLauncher.Controls;
 using GameLauncher.Models.Auth;
 using GameLauncher.Models.Game;
 using GameLauncher.Models.Patcher;
+using GameLauncher.Views;
 using Microsoft.WindowsAPICodePack.Shell;
-using Microsoft.WindowsAPICodePack.Taskbar;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using GameLauncherCore;
+using Localization = GameLauncherCore.Localization;
 
 namespace GameLauncher.Models.News
 {

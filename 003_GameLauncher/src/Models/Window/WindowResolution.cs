@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Windows;
 using GameLauncher.Models.Patcher;
+using GameLauncher.Views;
 
 namespace GameLauncher.Models.Window;
 
