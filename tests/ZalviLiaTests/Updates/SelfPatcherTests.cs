@@ -62,6 +62,7 @@ public sealed class SelfPatcherTests : IDisposable
         Assert.False(File.Exists(At("obsolete.txt")));
         Assert.True(File.Exists(At(".rallavik-update/transaction/committed")));
         Assert.Equal(3, listener.Done);
+        Assert.Empty(listener.Failures);
         Assert.Equal("", Assert.Single(started).Arguments);
         Assert.Equal(0, Assert.Single(exits));
     }
