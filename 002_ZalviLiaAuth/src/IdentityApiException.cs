@@ -2,7 +2,8 @@ namespace ZalviLia.Auth;
 
 /// <summary>
 /// A call to an identity service that failed. <see cref="StatusCode"/> is the HTTP status, or 0 when the
-/// service could not be reached; <see cref="Exception.Message"/> is shown to the user as it stands.
+/// service could not be reached; <see cref="Exception.Message"/> is shown to the user as it stands. The
+/// service's error code (<c>error</c>) is accepted for the callers' call form; nothing reads it.
 /// </summary>
 public sealed class IdentityApiException : Exception
 {
@@ -13,14 +14,10 @@ public sealed class IdentityApiException : Exception
         : base(message, innerException)
     {
         StatusCode = statusCode;
-        Error = error;
         _fields = fields;
     }
 
     public int StatusCode { get; }
-
-    /// <summary>The service's error code, when it gave one.</summary>
-    public string? Error { get; }
 
     /// <summary>The service's message for one form field, null when it named none.</summary>
     public string? FieldMessage(string field)
