@@ -16,14 +16,12 @@ public sealed class IdentityClient : IIdentityClient
     static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web);
     static readonly HttpClient SharedHttp = new() { Timeout = TimeSpan.FromSeconds(15) };
 
-    readonly HttpClient _http;
     readonly Uri _baseUrl;
 
     /// <param name="baseUrl">The service's base URL; a missing trailing "/" is added.</param>
-    public IdentityClient(string baseUrl, HttpClient? http = null)
+    public IdentityClient(string baseUrl)
     {
         _baseUrl = new Uri(baseUrl.EndsWith('/') ? baseUrl : baseUrl + "/", UriKind.Absolute);
-        _http = http ?? SharedHttp;
     }
 
     public Task<TokenResponse> LoginAsync(string usernameOrEmail, string password, CancellationToken cancellationToken)
@@ -74,7 +72,7 @@ public sealed class IdentityClient : IIdentityClient
             request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", bearer);
         try
         {
-            using var response = await _http.SendAsync(request, cancellationToken);
+            using var response = await SharedHttp.SendAsync(request, cancellationToken);
             if (!response.IsSuccessStatusCode)
                 throw await FailureAsync(response, cancellationToken);
             if (typeof(T) == typeof(object))

@@ -63,10 +63,17 @@ public sealed class LauncherStartupUpdater
         await File.WriteAllTextAsync(instructions, string.Join("><", segments), cancellationToken);
 
         await gate.BeginRestartAsync(cancellationToken);
-        var started = _startProcess is null
-            ? HelperHandoff.Start(_root, _launcherExecutable, instructions, null, false)
-            : HelperHandoff.Start(_root, _launcherExecutable, instructions, null, false, UpdateSafety.IsGameRunning, _startProcess);
-        if (!started) gate.Reopen();
+        var started = false;
+        try
+        {
+            started = _startProcess is null
+                ? HelperHandoff.Start(_root, _launcherExecutable, instructions, null, false)
+                : HelperHandoff.Start(_root, _launcherExecutable, instructions, null, false, UpdateSafety.IsGameRunning, _startProcess);
+        }
+        finally
+        {
+            if (!started) gate.Reopen();
+        }
         return started;
     }
 

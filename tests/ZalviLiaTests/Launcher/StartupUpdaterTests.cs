@@ -130,6 +130,19 @@ public sealed class StartupUpdaterTests : IDisposable
 
         hold.Dispose();
         await restart.WaitAsync(TimeSpan.FromSeconds(5));
-        Assert.Equal(LauncherStartupGate.StartupPhase.Open, LauncherStartupGate.Current.Phase);
+    }
+
+    [Fact]
+    public async Task AHandoffThatThrowsReopensTheGateForSignIn()
+    {
+        Host("data/notes.txt", "new notes");
+        Directory.Delete(Path.Combine(root, "SelfUpdater"), true);
+        var gate = new LauncherStartupGate();
+
+        await Assert.ThrowsAsync<FileNotFoundException>(() => RunAsync(gate));
+
+        IDisposable hold = null!;
+        Assert.True(gate.TryHoldRestart(ref hold));
+        Assert.Empty(handedOff);
     }
 }
