@@ -37,7 +37,7 @@ namespace GameLauncher.Models.News
         public bool isServerOnline;
         private List<SubNewsControl> subNewsControlList = new List<SubNewsControl>();
         private bool isFirstTimePlayingSlideShow;
-        private bool isSlideshowPlaying = true; // Estado inicial como "playing"
+        private bool isSlideshowPlaying; // Not playing until autoplay or the play button starts it
         private List<Rectangle> slideShowRectanglesList = new List<Rectangle>();
         public NewsContent? newsContent;
         private MouseButtonEventHandler? mouseButtonEventHandler;
@@ -500,9 +500,8 @@ namespace GameLauncher.Models.News
                 {
                     mainWindow.patcherFunctions.RunOnMainThread(() =>
                     {
-                        // The result is unused. The constructor still throws when the first image
-                        // URL isn't absolute, and it requires at least one image URL.
-                        var results = new Uri(news.imagesURL[0], UriKind.Absolute);
+                        // The result is unused; a missing or relative first image URL only leaves it null.
+                        Uri.TryCreate(news.imagesURL?.FirstOrDefault(), UriKind.Absolute, out var results);
 
                         string ID = Utility.ExtractIDFromYoutubeURL(news.videoURL);
                         mainWindow.NewsSlideshow.ImageURL = Utility.GetVideoThumbnail(ID);
@@ -752,16 +751,18 @@ namespace GameLauncher.Models.News
 
         public void ShowVideo(string? URL)
         {
-            // Once navigation has completed, the loaded page is re-shown instead of being
-            // reloaded. ShowNews clears this flag for each new feed.
-            if (mainWindow.NewsSlideshow.navigationCompleted == true)
+            string ID = Utility.ExtractIDFromYoutubeURL(URL);
+            string embedUrl = $"https://www.youtube.com/embed/{ID}?autoplay=1";
+
+            // Once navigation to this same video has completed, the loaded page is re-shown
+            // instead of being reloaded. ShowNews clears this flag for each new feed, and another
+            // video clears it here and navigates.
+            if (mainWindow.NewsSlideshow.navigationCompleted == true && mainWindow.NewsSlideshow.WebView.Source == new Uri(embedUrl))
             {
                 mainWindow.NewsSlideshow.WebView.Visibility = Visibility.Visible;
                 return;
             }
-            string ID = Utility.ExtractIDFromYoutubeURL(URL);
-            string embedUrl = $"https://www.youtube.com/embed/{ID}?autoplay=1";
-
+            mainWindow.NewsSlideshow.navigationCompleted = false;
             mainWindow.NewsSlideshow.WebView.Source = new Uri(embedUrl);
         }
 
