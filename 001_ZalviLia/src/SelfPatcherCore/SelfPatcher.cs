@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Diagnostics;
-using System.Security.Cryptography;
 using System.Threading;
 using ZalviLia.Updates;
 
@@ -14,7 +13,7 @@ namespace SelfPatcherCore
         readonly Func<Mutex, int, bool> takeLock;
         readonly Action<ProcessStartInfo> startProcess;
         readonly Action<int> exit;
-        string postSelfPatcher;
+        string launcherPath;
         bool canRestart, fallback;
 
         /// <summary>
@@ -61,8 +60,8 @@ namespace SelfPatcherCore
                 }
                 // Set before anything else can throw, so the catch block can still log beside the
                 // launcher and decide whether a restart is possible.
-                postSelfPatcher = Path.GetFullPath(args[2]);
-                string intendedRoot = Path.GetDirectoryName(postSelfPatcher);
+                launcherPath = Path.GetFullPath(args[2]);
+                string intendedRoot = Path.GetDirectoryName(launcherPath);
                 // The launcher must be gone before its files are replaced; otherwise nothing is
                 // touched and the update is deferred.
                 if (!waitForExit(args, intendedRoot))
@@ -103,7 +102,7 @@ namespace SelfPatcherCore
                 }
                 // Restart only if the launcher executable exists; an interrupted swap or restore
                 // can leave it missing.
-                canRestart = File.Exists(postSelfPatcher);
+                canRestart = File.Exists(launcherPath);
                 // Any result but Applied (Deferred, Failed, Restored, RecoveryRequired) restarts
                 // the launcher in fallback mode.
                 fallback = result != SwapResult.Applied;
@@ -114,13 +113,13 @@ namespace SelfPatcherCore
             }
             catch (Exception exception)
             {
-                if (postSelfPatcher != null)
+                if (launcherPath != null)
                 {
-                    Log(Path.GetDirectoryName(postSelfPatcher), exception.ToString());
+                    Log(Path.GetDirectoryName(launcherPath), exception.ToString());
                 }
                 // Even after an exception, relaunch when possible so the launcher can resume
                 // recovery itself.
-                canRestart = postSelfPatcher != null && File.Exists(postSelfPatcher);
+                canRestart = launcherPath != null && File.Exists(launcherPath);
                 fallback = true;
                 if (canRestart)
                     listener.OnSuccess();
@@ -200,9 +199,9 @@ namespace SelfPatcherCore
             }
             try
             {
-                startProcess(new ProcessStartInfo(postSelfPatcher)
+                startProcess(new ProcessStartInfo(launcherPath)
                 {
-                    WorkingDirectory = Path.GetDirectoryName(postSelfPatcher),
+                    WorkingDirectory = Path.GetDirectoryName(launcherPath),
                     UseShellExecute = false,
                     Arguments = fallback ? "--rallavik-update-fallback" : ""
                 });
@@ -212,7 +211,7 @@ namespace SelfPatcherCore
             }
             catch (Exception exception)
             {
-                Log(Path.GetDirectoryName(postSelfPatcher), exception.ToString());
+                Log(Path.GetDirectoryName(launcherPath), exception.ToString());
                 listener.OnFail("Launcher files are safe. Open Rallavik Launcher again to continue.");
             }
         }
