@@ -96,8 +96,8 @@ namespace ZalviLia.Updates
                 // recovery depends on.
                 throw new IOException("Preserve the saved helper while recovery is pending.");
             }
-            string name_ = Guid.NewGuid().ToString("N");
-            string runnerDir = Path.Combine(transactionDir, "runners", name_);
+            string runnerName = Guid.NewGuid().ToString("N");
+            string runnerDir = Path.Combine(transactionDir, "runners", runnerName);
             UpdateSafety.RejectReparsePoints(runnerDir, root);
             Directory.CreateDirectory(runnerDir);
             foreach (string file in RunnerFiles)
@@ -120,7 +120,7 @@ namespace ZalviLia.Updates
             using (FileStream file = new FileStream(next, FileMode.Create,
                 FileAccess.Write, FileShare.None, 4096, FileOptions.WriteThrough))
             {
-                byte[] bytes = System.Text.Encoding.UTF8.GetBytes(name_);
+                byte[] bytes = System.Text.Encoding.UTF8.GetBytes(runnerName);
                 file.Write(bytes, 0, bytes.Length);
                 file.Flush(true);
             }

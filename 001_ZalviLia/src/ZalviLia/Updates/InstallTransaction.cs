@@ -97,7 +97,7 @@ namespace ZalviLia.Updates
                     UpdateBackup backup = new UpdateBackup
                     {
                         RelativePath = target.Substring(root.Length + 1),
-                        BackupName = (journal.Files.Count) + ".bak",
+                        BackupName = journal.Files.Count + ".bak",
                         Existed = File.Exists(target)
                     };
                     if (backup.Existed)
@@ -264,7 +264,6 @@ namespace ZalviLia.Updates
                     AddDelete(operations, value);
                     continue;
                 }
-                string destination = value;
                 // A move needs a following non-marker target; a missing one rejects the whole
                 // list.
                 if (++index >= segments.Length || string.IsNullOrEmpty(segments[index])
@@ -272,7 +271,7 @@ namespace ZalviLia.Updates
                 {
                     throw new IOException("Incomplete update move.");
                 }
-                string source = Path.GetFullPath(destination);
+                string source = Path.GetFullPath(value);
                 string target = Path.GetFullPath(segments[index]);
                 if (!UpdateSafety.IsInside(source, root))
                 {
