@@ -41,7 +41,6 @@ namespace GameLauncher.Models.News
         private List<Rectangle> slideShowRectanglesList = new List<Rectangle>();
         public NewsContent? newsContent;
         private MouseButtonEventHandler? mouseButtonEventHandler;
-        public Rectangle? slideShowButton;
 
 
         public MainWindow mainWindow;
@@ -330,12 +329,10 @@ namespace GameLauncher.Models.News
                         Margin = new System.Windows.Thickness(0, 0, 8, 0),
                         Cursor = System.Windows.Input.Cursors.Hand
                     };
-                    slideShowButton = dot;
-
                     // The index is captured per dot so each click handler jumps to its own item.
                     // Clicking also restarts the rotation in the paused state.
                     int index = newsContent.News.IndexOf(news);
-                    slideShowButton.MouseDown += (s, e) =>
+                    dot.MouseDown += (s, e) =>
                     {
                         if (newsContent.News.Count > 0)
                         {
@@ -347,8 +344,8 @@ namespace GameLauncher.Models.News
 
                     };
 
-                    mainWindow.NewsSlideshow.SlideShow_MiniButtonList.Children.Add(slideShowButton);
-                    slideShowRectanglesList.Add(slideShowButton);
+                    mainWindow.NewsSlideshow.SlideShow_MiniButtonList.Children.Add(dot);
+                    slideShowRectanglesList.Add(dot);
                 }
 
                 SlideShow_RefillColor();
@@ -376,7 +373,6 @@ namespace GameLauncher.Models.News
             PatcherFunctions.PATCH_NOTES_URL = newsContent.PatchNotesURL;
             PatcherFunctions.TERMS_OF_SERVICE_URL = newsContent.TermsOfServiceURL;
             PatcherFunctions.PRIVACY_POLICY_URL = newsContent.PrivacyPolicyURL;
-            PatcherFunctions.MY_ACCOUNT_URL = newsContent.MyAccountURL;
             PatcherFunctions.REPORT_BUG_URL = newsContent.ReportBugURL;
 
             // Create subNews
@@ -500,9 +496,6 @@ namespace GameLauncher.Models.News
                 {
                     mainWindow.patcherFunctions.RunOnMainThread(() =>
                     {
-                        // The result is unused; a missing or relative first image URL only leaves it null.
-                        Uri.TryCreate(news.imagesURL?.FirstOrDefault(), UriKind.Absolute, out var results);
-
                         string ID = Utility.ExtractIDFromYoutubeURL(news.videoURL);
                         mainWindow.NewsSlideshow.ImageURL = Utility.GetVideoThumbnail(ID);
                         this.ShowVideo(news.videoURL);
@@ -632,16 +625,16 @@ namespace GameLauncher.Models.News
             subNewsElement.Position = createdSubNewsElements - 1;
 
             subNewsElement.ImageURL = subNews.imageURL;
-            subNewsElement.IsContentVisible = subNews.showContent == true ? true : false;
+            subNewsElement.IsContentVisible = subNews.showContent == true;
 
             subNewsElement.Title = subNews.title;
-            subNewsElement.IsTitleVisible = subNews.showTitle == true ? true : false;
+            subNewsElement.IsTitleVisible = subNews.showTitle == true;
 
             subNewsElement.Text = subNews.content;
-            subNewsElement.IsTextVisible = subNews.showContent == true ? true : false;
+            subNewsElement.IsTextVisible = subNews.showContent == true;
 
             subNewsElement.Date = NewsArt.CardDate(subNews.date, System.Globalization.CultureInfo.CurrentUICulture);
-            subNewsElement.IsDateVisible = subNews.showDate == true ? true : false;
+            subNewsElement.IsDateVisible = subNews.showDate == true;
 
             subNewsElement.Margin = new System.Windows.Thickness(0, 0, 16, 0);
 
@@ -718,15 +711,15 @@ namespace GameLauncher.Models.News
             {
                 mainWindow.AlertNotification_Text.Text = newsContent.Alerts[0].message;
 
-                Uri uri1 = new Uri("pack://application:,,,/Resources/Icons/Status/status_warning_black.png");
+                Uri iconUri = new Uri("pack://application:,,,/Resources/Icons/Status/status_warning_black.png");
                 mainWindow.Alert_Icon.Background = (System.Windows.Media.Brush)mainWindow.FindResource("AtlasDegraded"); // Degraded status
                 if (newsContent.Alerts[0].type == "Information")
                 {
-                    uri1 = new Uri("pack://application:,,,/Resources/Icons/Status/status_information_black.png");
+                    iconUri = new Uri("pack://application:,,,/Resources/Icons/Status/status_information_black.png");
                     mainWindow.Alert_Icon.Background = (System.Windows.Media.Brush)mainWindow.FindResource("AtlasMaintenance"); // Maintenance status
                 }
 
-                mainWindow.Alert_Image.Source = new BitmapImage(uri1);
+                mainWindow.Alert_Image.Source = new BitmapImage(iconUri);
                 mainWindow.Alert_Image.Stretch = Stretch.UniformToFill;
 
                 // Alert delegate
