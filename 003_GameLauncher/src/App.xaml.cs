@@ -28,7 +28,7 @@ namespace GameLauncher
         {
             // Relative paths, including the error log file, resolve against the install folder
             // because the working directory is set here before anything else runs.
-            System.IO.Directory.SetCurrentDirectory(AppContext.BaseDirectory);
+            Directory.SetCurrentDirectory(AppContext.BaseDirectory);
 
             if (!IsValidLocation())
             {
@@ -98,7 +98,7 @@ namespace GameLauncher
                     {
                         startup.Report("Close Rallavik, then open the launcher again to finish recovery.");
                         // The 4000 ms wait keeps the message visible before the launcher exits.
-                        await System.Threading.Tasks.Task.Delay(4000);
+                        await Task.Delay(4000);
                         Shutdown();
                         return;
                     }
@@ -129,13 +129,13 @@ namespace GameLauncher
             // hasPriorSession tells the shell whether a stored credential is pending.
             var hasPriorSession = LauncherSession.Instance.HasStoredCredential;
 
-            Window window = hasPriorSession ? new MainWindow(false, false) : new MainWindow(false, true);
+            var window = new MainWindow(false, !hasPriorSession);
             MainWindow = window;
             ShutdownMode = ShutdownMode.OnMainWindowClose;
             window.Show();
             // Resuming the session is discarded and not awaited, so it runs alongside the launcher
             // update check.
-            if (hasPriorSession) _ = ResumeBehindMainWindowAsync(window as MainWindow);
+            if (hasPriorSession) _ = ResumeBehindMainWindowAsync(window);
             var shouldUpdateLauncher = updater != null;
             if (shouldUpdateLauncher) shouldUpdateLauncher = await UpdateLauncherBehindWindowAsync(updater);
             // A true result means the update has taken over and the launcher must exit.
@@ -146,7 +146,7 @@ namespace GameLauncher
         {
             // The update runs off the UI thread. Any failure is logged and returns false, so the
             // launcher stays open.
-            try { return await Task.Run(() => updater.RunAsync(LauncherStartupGate.Current, System.Threading.CancellationToken.None)); }
+            try { return await Task.Run(() => updater.RunAsync(LauncherStartupGate.Current, CancellationToken.None)); }
             catch (Exception ex) { LogError("Launcher update deferred: " + ex); return false; }
         }
 
@@ -157,7 +157,7 @@ namespace GameLauncher
             if (await LauncherSession.ResumeAsync() != SessionStatus.SignedOut || window == null || !window.IsVisible) return;
             // While the launcher is updating, no sign-in prompt is shown.
             if (LauncherStartupGate.Current.Phase == LauncherStartupGate.StartupPhase.Updating) return;
-            if (System.Windows.Application.Current?.MainWindow != window) return;
+            if (Current?.MainWindow != window) return;
             await window.PromptSignInAsync();
         }
 

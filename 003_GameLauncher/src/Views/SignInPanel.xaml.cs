@@ -1,10 +1,8 @@
 using System;
-using System.CodeDom.Compiler;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using System.Windows.Markup;
 using ZalviLia.Auth;
 using GameLauncher.Models;
 using GameLauncher.Models.Auth;
@@ -526,7 +524,7 @@ namespace GameLauncher.Views
             ShowInTaskbar = false;
             Background = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(24, 24, 28));
 
-            var line = new TextBlock
+            text = new TextBlock
             {
                 Text = "Checking for launcher updates…",
                 Foreground = System.Windows.Media.Brushes.White,
@@ -535,8 +533,7 @@ namespace GameLauncher.Views
                 Margin = new System.Windows.Thickness(24),
                 VerticalAlignment = VerticalAlignment.Center,
             };
-            text = line;
-            Content = line;
+            Content = text;
         }
 
         /// <summary>Updates the single line, from any thread (marshals to the UI thread).</summary>
