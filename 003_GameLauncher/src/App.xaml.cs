@@ -154,7 +154,7 @@ namespace GameLauncher
         {
             // Sign-in is prompted only when the stored session no longer holds (the resume ends
             // signed out), and only while the same window is still shown.
-            if (await LauncherSession.ResumeAsync() != SessionStatus.SignedOut || window == null || !window.IsVisible) return;
+            if (await LauncherSession.ResumeAsync() != SessionStatus.SignedOut || !window.IsVisible) return;
             // While the launcher is updating, no sign-in prompt is shown.
             if (LauncherStartupGate.Current.Phase == LauncherStartupGate.StartupPhase.Updating) return;
             if (Current?.MainWindow != window) return;
